@@ -68,11 +68,11 @@ namespace RhinoDcCr
     /// RunScript.
     /// </summary>
     [CommandStyle(Style.ScriptRunner)]
-    public class RhioDc : Command
+    public class RhinoDC : Command
     {
-        public static RhioDc Instance { get; private set; }
+        public static RhinoDC Instance { get; private set; }
 
-        public RhioDc()
+        public RhinoDC()
         {
             Instance = this;
         }
